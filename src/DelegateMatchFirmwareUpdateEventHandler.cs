@@ -1,0 +1,4 @@
+namespace Linear.AccessBase.FirmwareUpdate
+{
+    public delegate bool DelegateMatchFirmwareUpdateEventHandler(ref SelectedFirmwareUpdate selectedFirmwareUpdate);
+}
