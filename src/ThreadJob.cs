@@ -164,7 +164,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 			{
 				switch(_programmer.Process())
 				{
-					case Programmer.ProcessResult.Done:
+					case Programmer.ProcessResult.Processing:
 						break;
 					case Programmer.ProcessResult.Error:
 						_workerParent.FireResultEvent(new ThreadResultString("Firmware update failed.", ThreadResultString.Action.AddNewLine, ThreadResult.ResultStatus.Error));
