@@ -861,6 +861,8 @@ namespace Linear.AccessBase.FirmwareUpdate
 				dr["ProductLine"] = ProductLine;
 
 				_dsFirmwareUpdates.Tables["FirmwareUpdates"].Rows.Add( dr );
+				// Mono's DataGrid shows the first row added to an empty list only once its list is refreshed.
+				((CurrencyManager)this.dataGridFirmwareUpdates.BindingContext[ this.dataGridFirmwareUpdates.DataSource ]).Refresh();
 
 				// Pushes the new row to the database through the shared _da and _oleDbConnection
 				// opened in FillFirmwareUpdateDataGrid.
@@ -913,6 +915,8 @@ namespace Linear.AccessBase.FirmwareUpdate
 
 				// bind data
 				dataGridFirmwareUpdates.SetDataBinding( dv, null );
+				dataGridFirmwareUpdates.Visible = true;
+				dataGridFirmwareUpdates.BringToFront();
 			}
 			catch ( Exception ex )
 			{
