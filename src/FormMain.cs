@@ -142,8 +142,9 @@ namespace Linear.AccessBase.FirmwareUpdate
 					break;
 				case "Connection":
 					// A positive value selects "COM" plus that number, for example 4 selects COM4.
-					// A negative value selects the modem whose number is its absolute value. Zero,
-					// or a name not in the list, leaves the selection as it was.
+					// A negative value selects the modem whose number is its absolute value, counted
+					// from 1 (the list numbers modems from 0). Zero, or a name not in the list,
+					// leaves the selection as it was.
 					int nComConnection = System.Int32.Parse( strArgumentValue );
 					if ( nComConnection > 0 )
 					{
@@ -160,7 +161,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 					{
 						// modem
 						int nModem = System.Math.Abs( nComConnection );
-						string strModemName = GetModemName( nModem );
+						string strModemName = GetModemName( nModem - 1 );
 						for ( int i = 0 ; i < _comboBoxConnectionType.Items.Count ; i++ )
 						{
 							if (_comboBoxConnectionType.Items[i].ToString().Equals( strModemName ))
