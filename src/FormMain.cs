@@ -862,12 +862,12 @@ namespace Linear.AccessBase.FirmwareUpdate
 				dr["ProductLine"] = ProductLine;
 
 				_dsFirmwareUpdates.Tables["FirmwareUpdates"].Rows.Add( dr );
-				// Mono's DataGrid shows the first row added to an empty list only once its list is refreshed.
-				((CurrencyManager)this.dataGridFirmwareUpdates.BindingContext[ this.dataGridFirmwareUpdates.DataSource ]).Refresh();
 
 				// Pushes the new row to the database through the shared _da and _oleDbConnection
 				// opened in FillFirmwareUpdateDataGrid.
 				_da.Update(  _dsFirmwareUpdates, "FirmwareUpdates" );
+				// Mono's DataGrid shows the first row added to an empty list only once its list is refreshed.
+				((CurrencyManager)this.dataGridFirmwareUpdates.BindingContext[ this.dataGridFirmwareUpdates.DataSource ]).Refresh();
 			}
 			catch ( Exception ex )
 			{
