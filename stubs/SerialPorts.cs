@@ -90,18 +90,23 @@ namespace SerialPorts
 			return true;
 		}
 
+		// The worker thread closes the port when the update ends, and closing the form closes it
+		// again from the UI thread, possibly at the same time.
 		public void Close()
 		{
-			_bOpen = false;
-			if (_threadReceive != null && _threadReceive != Thread.CurrentThread)
-				_threadReceive.Join();
-			_threadReceive = null;
-			if (_streamIn != null)
-				_streamIn.Close();
-			if (_streamOut != null)
-				_streamOut.Close();
-			_streamIn = null;
-			_streamOut = null;
+			lock (this)
+			{
+				_bOpen = false;
+				if (_threadReceive != null && _threadReceive != Thread.CurrentThread)
+					_threadReceive.Join();
+				_threadReceive = null;
+				if (_streamIn != null)
+					_streamIn.Close();
+				if (_streamOut != null)
+					_streamOut.Close();
+				_streamIn = null;
+				_streamOut = null;
+			}
 		}
 
 		public int Send(byte[] buffer)

@@ -135,6 +135,14 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 			lock (statuses) return statuses.Contains(status);
 		}
 
+		/// <summary>The list box's lines; the worker thread adds them while the test reads.</summary>
+		static string[] Lines(ListBox list)
+		{
+			while (true)
+				try { return list.Items.Cast<string>().ToArray(); }
+				catch (InvalidOperationException) { }
+		}
+
 		const string Header = "AE-1000\0" + "3.45\0" + "12\0" + "AccessBase\0" + "A\0";
 
 		static string Page(FormMain form)
@@ -192,7 +200,7 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 			List<string> statuses = Statuses(form);
 			WorkerThread worker = Field<WorkerThread>(form, "_workerThread");
 			Field<Button>(form, "buttonCheckForFirmwareUpdates").PerformClick();
-			WaitFor(() => Has(statuses, "No new updates avaible.") || Has(statuses, "New updates downloaded.") || statuses.Any(s => s.StartsWith("Error: ")));
+			WaitFor(() => { lock (statuses) return statuses.Any(s => s == "No new updates avaible." || s == "New updates downloaded." || s.StartsWith("Error: ")); });
 			WaitFor(() => Field<ThreadJob>(worker, "_currentJob") is ThreadJobIdle);
 			return statuses;
 		}
@@ -219,13 +227,13 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 			Assert.Empty(Next(form));
 			Assert.Equal("Updating", Page(form));
 			ListBox status = Field<ListBox>(form, "_listBoxConnectionStatus");
-			WaitFor(() => status.Items.Cast<string>().Any(s => s.StartsWith("Firmware update")), 60);
+			WaitFor(() => Lines(status).Any(s => s.StartsWith("Firmware update")), 60);
 			return form;
 		}
 
 		void AssertFlashIsTheFirmware(FormMain form)
 		{
-			Assert.Contains("Firmware update complete.", Field<ListBox>(form, "_listBoxConnectionStatus").Items.Cast<string>());
+			Assert.Contains("Firmware update complete.", Lines(Field<ListBox>(form, "_listBoxConnectionStatus")));
 			byte[] expected = File.ReadAllBytes(Path.Combine(_temp, "update.bin"));
 			Encoding.ASCII.GetBytes("1\0Updated Controller 1\0AE-1000\0secret\0").CopyTo(expected, 0x10000 + Header.Length);
 			WaitFor(() => File.Exists(Path.Combine(_temp, "flash.bin")));
@@ -380,7 +388,7 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 		{
 			Environment.SetEnvironmentVariable("MODEM", StartController("0x02 0x34"));
 			FormMain form = Update("Password=secret", "NodeID=1", "NetID=1", "Connection=-1", "PhoneNumber=5551234");
-			Assert.Contains("Dialing 5551234...", Field<ListBox>(form, "_listBoxConnectionStatus").Items.Cast<string>());
+			Assert.Contains("Dialing 5551234...", Lines(Field<ListBox>(form, "_listBoxConnectionStatus")));
 			AssertFlashIsTheFirmware(form);
 		}
 
@@ -389,11 +397,11 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 		{
 			Environment.SetEnvironmentVariable("COM3", StartController("0x12 0x34"));
 			ListBox status = Field<ListBox>(Update("Password=wrong", "Connection=3"), "_listBoxConnectionStatus");
-			Assert.Equal(new[] { "Login error.", "Firmware update failed." }, status.Items.Cast<string>().Skip(2));
+			Assert.Equal(new[] { "Login error.", "Firmware update failed." }, Lines(status).Skip(2));
 
 			status = Field<ListBox>(Update("Password=secret", "Connection=3"), "_listBoxConnectionStatus");
-			Assert.Contains("Getting controller configuration...Found AM3 version 2.34 configuration A.", status.Items.Cast<string>());
-			Assert.Equal(new[] { "Error: No Firmware update matching selected controller.", "Firmware update failed." }, status.Items.Cast<string>().Skip(4));
+			Assert.Contains("Getting controller configuration...Found AM3 version 2.34 configuration A.", Lines(status));
+			Assert.Equal(new[] { "Error: No Firmware update matching selected controller.", "Firmware update failed." }, Lines(status).Skip(4));
 		}
 	}
 }
