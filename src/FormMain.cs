@@ -57,7 +57,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		public static extern int GetModemCount();
 
 		[DllImport("modem.dll")]
-		public static extern string GetModemName(int nModemNumber);
+		public static extern IntPtr GetModemName(int nModemNumber);	// IntPtr: the library keeps the buffer
 
         /// <summary>
         /// Required designer variable.
@@ -161,7 +161,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 					{
 						// modem
 						int nModem = System.Math.Abs( nComConnection );
-						string strModemName = GetModemName( nModem - 1 );
+						string strModemName = Marshal.PtrToStringAnsi( GetModemName( nModem - 1 ) );
 						for ( int i = 0 ; i < _comboBoxConnectionType.Items.Count ; i++ )
 						{
 							if (_comboBoxConnectionType.Items[i].ToString().Equals( strModemName ))
@@ -531,7 +531,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 			// Modems are numbered from 0 here. A modem with an empty name is skipped.
 			for ( int i = 0 ; i < nModemCount ; i++ )
 			{
-				string strModemName = GetModemName( i );
+				string strModemName = Marshal.PtrToStringAnsi( GetModemName( i ) );
 
 				if ( strModemName.Length > 0 )
 				{

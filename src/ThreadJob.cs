@@ -82,7 +82,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		public static DelegateModemCallBack _DelegateModemCallBack;
 
 		[DllImport("modem.dll")]
-		public static extern string GetModemResult();
+		public static extern IntPtr GetModemResult();	// IntPtr: the library keeps the buffer
 		[DllImport("modem.dll")]
 		public static extern bool HangupCall();
 		#endregion // Modem call back
@@ -108,7 +108,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		}
 		public void ModemCallBack()
 		{
-			ModemResult modemResult = new ModemResult(GetModemResult());
+			ModemResult modemResult = new ModemResult(Marshal.PtrToStringAnsi(GetModemResult()));
 
 			ThreadResult.ResultStatus resultStatus;
 			if(modemResult.Error == true)

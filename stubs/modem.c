@@ -16,7 +16,7 @@
 typedef void (*ModemCallBack)(void);
 
 static ModemCallBack callback;
-static char result[256];
+static char result[256], last[256];
 static int line = -1;
 
 int GetModemCount(void)
@@ -25,10 +25,10 @@ int GetModemCount(void)
 	return device != NULL && *device != '\0';
 }
 
-/* Mono frees a returned string, so each one is a malloc'ed copy. */
-char *GetModemName(int modem)
+/* The returned strings stay the library's: the program reads them as IntPtr. */
+const char *GetModemName(int modem)
 {
-	return strdup(modem == 0 && GetModemCount() ? getenv("MODEM") : "");
+	return modem == 0 && GetModemCount() ? getenv("MODEM") : "";
 }
 
 void SetModemCallBack(ModemCallBack function)
@@ -37,11 +37,11 @@ void SetModemCallBack(ModemCallBack function)
 }
 
 /* Each result is read once. */
-char *GetModemResult(void)
+const char *GetModemResult(void)
 {
-	char *copy = strdup(result);
+	strcpy(last, result);
 	result[0] = '\0';
-	return copy;
+	return last;
 }
 
 static void report(int code, const char *text)
