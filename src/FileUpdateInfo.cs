@@ -55,14 +55,20 @@ namespace Linear.AccessBase.FirmwareUpdate
                 {
                     // End of file before the NUL terminator means the header is truncated.
                     if(i++>30 || nChar==-1)
+                    {
+                        fileStream.Close();
                         return false;
+                    }
                     strValue += (char)nChar;
                 }
                 i=0;
                 while ((nChar = fileStream.ReadByte()) != 0)
                 {
                     if(i++>30 || nChar==-1)
+                    {
+                        fileStream.Close();
                         return false;
+                    }
                     strTest += (char)nChar;
                 }
                 fileStream.Close();

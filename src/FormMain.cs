@@ -668,7 +668,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 				// The '?' placeholders are filled in the order the parameters are added below.
 				// Sorting by Date DESC puts the newest matching release in row 0.
 				string strQuery = "SELECT * FROM FirmwareUpdates WHERE Target = ? AND Configuration = ? AND ProductLine = ? ORDER BY Date DESC";
-				OleDbDataAdapter da = new OleDbDataAdapter( strQuery, _oleDbConnection );
+				OleDbDataAdapter da = new OleDbDataAdapter( strQuery, conn );
 				// A null controller value is sent as an empty string, which matches only rows
 				// stored with an empty value.
 				da.SelectCommand.Parameters.Add( new OleDbParameter( "Target", selectedFirmwareUpdate.ControllerStatus.ControllerType ?? "" ) );
@@ -676,6 +676,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 				da.SelectCommand.Parameters.Add( new OleDbParameter( "ProductLine", ProductLine ?? "" ) );
 				System.Data.DataSet ds = new System.Data.DataSet();
 				da.Fill( ds, "FirmwareUpdates" );
+				conn.Close();
 				if ( ds.Tables["FirmwareUpdates"].Rows.Count > 0 )
 				{
 					selectedFirmwareUpdate.FileName = ds.Tables["FirmwareUpdates"].Rows[0]["LocalFileUri"].ToString();

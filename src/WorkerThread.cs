@@ -97,6 +97,11 @@ namespace Linear.AccessBase.FirmwareUpdate
 				_threadWorker.Abort();
 				_threadWorker = null;
 			}
+			lock(this)
+			{
+				// The aborted job never reaches the reset in TheThread, so the worker is idle again here.
+				_currentJob = new ThreadJobIdle(this);
+			}
 		} 
 
 		public bool SetThreadJob(ThreadJob newJob)
