@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Net;
 using System.Xml;
+using System.Globalization;
 
 namespace Linear.AccessBase.FirmwareUpdate
 {
@@ -32,9 +33,12 @@ namespace Linear.AccessBase.FirmwareUpdate
             }
             Uri xmlFileUri = new Uri(_strURI + "LinearFirmwareUpdates.xml");
             XmlTextReader xml = null;
+            string strXmlFile = null;
+            BinaryReader brFile = null;
             try
             {
-                xml = new XmlTextReader(GetFile(xmlFileUri));
+                strXmlFile = GetFile(xmlFileUri);
+                xml = new XmlTextReader(strXmlFile);
                 xml.XmlResolver = null;
                 xml.WhitespaceHandling = WhitespaceHandling.None;
                 xml.MoveToContent();
@@ -103,7 +107,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 
                                     string strLocalFileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\Firmware " + DateTime.Now.ToString("MM-dd-yyyy HH-mm-ss-fff") + ".bin";
                                     Uri uriLocalFile = new Uri(strLocalFileName);
-                                    BinaryReader brFile = null;
+                                    brFile = null;
                                     FileStream fileToSave = null;
                                     WebClient webClient = new WebClient();      // Used only for Uri.Scheme.Http
                                     try
@@ -128,7 +132,10 @@ namespace Linear.AccessBase.FirmwareUpdate
                                     int nBytesRead = 0;
                                     while (nBytesRead < nSize)
                                     {
-                                        nBytesRead += brFile.Read(buf, nBytesRead, 5120);
+                                        int nRead = brFile.Read(buf, nBytesRead, 5120);
+                                        if (nRead == 0)
+                                            throw new EndOfStreamException();   // the transfer ended short of its length
+                                        nBytesRead += nRead;
                                         progressResult.Progress = nBytesRead * 100 / nSize;
                                         _workerParent.FireResultEvent(progressResult);
                                     }
@@ -179,6 +186,10 @@ namespace Linear.AccessBase.FirmwareUpdate
             {
                 if (xml != null)
                     xml.Close();
+                if (brFile != null)
+                    brFile.Close();
+                if (xmlFileUri.Scheme == Uri.UriSchemeHttp && strXmlFile != null)
+                    File.Delete(strXmlFile);    // the downloaded copy of the release list
 
             }
 
@@ -204,7 +215,7 @@ namespace Linear.AccessBase.FirmwareUpdate
             if (uriFileToGet.Scheme == Uri.UriSchemeFile)
             {
                 fileInfo = new FileInfo(uriFileToGet.LocalPath);
-                return DateTime.Parse(fileInfo.LastWriteTime.ToString(FormMain.TimeFormat));
+                return DateTime.Parse(fileInfo.LastWriteTime.ToString(FormMain.TimeFormat, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
             }
             else if (uriFileToGet.Scheme == Uri.UriSchemeHttp)
             {
