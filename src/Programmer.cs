@@ -220,8 +220,11 @@ namespace Linear.AccessBase.FirmwareUpdate
                 case (ProgramStates.PrepareFirmwareUpdate):
                     _workerParent.FireResultEvent(new ThreadResultString("Preparing firmware update to be sent...", ThreadResultString.Action.AddNewLine));
                     FileStream fileToSend = new FileStream( _selectedFirmwareUpdate.FileName, FileMode.Open, FileAccess.Read);
-                    _FirmwareBuffer = new byte[fileToSend.Length];
-                    fileToSend.Read(_FirmwareBuffer, 0, _FirmwareBuffer.Length);
+                    // Sized to whole blocks: a last part shorter than a block is padded with 0xFF, as erased flash reads
+                    _FirmwareBuffer = new byte[(fileToSend.Length + _nBlockSize - 1) / _nBlockSize * _nBlockSize];
+                    for (long index = fileToSend.Length; index < _FirmwareBuffer.Length; index++)
+                        _FirmwareBuffer[index] = 0xff;
+                    fileToSend.Read(_FirmwareBuffer, 0, (int)fileToSend.Length);
                     fileToSend.Close();
                     AddUpdateInformation(_FirmwareBuffer);
                     _nFirmwareProgress = 0;
