@@ -703,6 +703,12 @@ namespace Linear.AccessBase.FirmwareUpdate
 			ThreadResultString threadResultString;
 			ThreadResultFirmwareUpdate threadResultFirmwareUpdate;
 			ThreadResultProgress threadResultProgress;
+			// Results come on the worker thread; the controls are changed on the form's own thread.
+			if ( this.InvokeRequired )
+			{
+				this.Invoke( new DelegateWorkerResultEventHandler( On_WorkerThreadStatus ), new object[] { sender, threadResult } );
+				return;
+			}
 			if ( threadResult.GetType().Name.Equals( "ThreadResultString" ) )
 			{
 				threadResultString = (ThreadResultString)threadResult;
@@ -743,8 +749,8 @@ namespace Linear.AccessBase.FirmwareUpdate
 				threadResultFirmwareUpdate = (ThreadResultFirmwareUpdate)threadResult;
 				if ( threadResultFirmwareUpdate.IsDownloaded )
 				{
-					// The insert is marshalled to the UI thread with Invoke because it changes the
-					// dataset bound to the grid. Invoke blocks the caller until the row is added.
+					// The insert changes the dataset bound to the grid. This runs on the form's own
+					// thread (see above), so Invoke adds the row before it returns.
 					AddFirmwareUpdate mi = new AddFirmwareUpdate( AddNewFirmwareUpdateToDatabaes );
 					Object[] args = {threadResultFirmwareUpdate};
 					this.Invoke( mi, args);
@@ -1037,7 +1043,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 							// Round-tripping through TimeFormat drops the milliseconds, so the
 							// value matches what the database stores and FirmwareUpdateExists
 							// compares. For example, 14:03:07.652 becomes 14:03:07.
-							result.Date = System.DateTime.Parse( File.GetLastWriteTime( strSourceFile ).ToString( TimeFormat ) );
+							result.Date = System.DateTime.Parse( File.GetLastWriteTime( strSourceFile ).ToString( TimeFormat, System.Globalization.CultureInfo.InvariantCulture ), System.Globalization.CultureInfo.InvariantCulture );
 							result.Target = fileUpdateInfo.Target;
 							result.Version = fileUpdateInfo.Version;
 							result.Configuration = fileUpdateInfo.Configuration;
