@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -135,12 +136,9 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 			lock (statuses) return statuses.Contains(status);
 		}
 
-		/// <summary>The list box's lines; the worker thread adds them while the test reads.</summary>
 		static string[] Lines(ListBox list)
 		{
-			while (true)
-				try { return list.Items.Cast<string>().ToArray(); }
-				catch (InvalidOperationException) { }
+			return list.Items.Cast<string>().ToArray();
 		}
 
 		const string Header = "AE-1000\0" + "3.45\0" + "12\0" + "AccessBase\0" + "A\0";
@@ -161,14 +159,14 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 		}
 
 		/// <summary>
-		/// 68 KiB: four blocks that don't compress, one that does, blocks of 0xFF, and at 0x10000 the
-		/// five header strings with room after them.
+		/// 68 KiB and a part block: four blocks that don't compress, one that does, blocks of 0xFF, at
+		/// 0x10000 the five header strings with room after them, and 64 bytes of 0x22 at the end.
 		/// </summary>
 		string MakeFirmware(string name, string productLine = "AccessBase", DateTime? written = null)
 		{
-			byte[] data = new byte[0x11000];
+			byte[] data = new byte[0x11040];
 			for (int i = 0; i < data.Length; i++)
-				data[i] = i < 0x4000 ? (byte)(i * 7 % 251) : i >= 0x5000 && i < 0x6000 ? (byte)0x11 : (byte)0xFF;
+				data[i] = i < 0x4000 ? (byte)(i * 7 % 251) : i >= 0x5000 && i < 0x6000 ? (byte)0x11 : i >= 0x11000 ? (byte)0x22 : (byte)0xFF;
 			Array.Clear(data, 0x10000, 0x100);
 			Encoding.ASCII.GetBytes(Header.Replace("AccessBase", productLine)).CopyTo(data, 0x10000);
 			string path = Path.Combine(_temp, name);
@@ -217,28 +215,48 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 			return link;
 		}
 
-		/// <summary>Lists the firmware, walks to the updating page and waits for the job's last line.</summary>
+		/// <summary>
+		/// Lists the firmware, walks to the updating page and waits for the job's last line; the
+		/// status line changes only on the form's thread.
+		/// </summary>
 		FormMain Update(params string[] arguments)
 		{
 			FormMain form = Start(arguments);
 			Next(form);
 			Drop(form, MakeFirmware("update.bin"));
 			Next(form);
+			List<int> threads = new List<int>();
+			Field<Label>(form, "_labelStatus").TextChanged += delegate { lock (threads) threads.Add(Thread.CurrentThread.ManagedThreadId); };
 			Assert.Empty(Next(form));
 			Assert.Equal("Updating", Page(form));
 			ListBox status = Field<ListBox>(form, "_listBoxConnectionStatus");
 			WaitFor(() => Lines(status).Any(s => s.StartsWith("Firmware update")), 60);
+			lock (threads) Assert.All(threads, thread => Assert.Equal(Thread.CurrentThread.ManagedThreadId, thread));
 			return form;
 		}
 
 		void AssertFlashIsTheFirmware(FormMain form)
 		{
 			Assert.Contains("Firmware update complete.", Lines(Field<ListBox>(form, "_listBoxConnectionStatus")));
-			byte[] expected = File.ReadAllBytes(Path.Combine(_temp, "update.bin"));
+			// The last part block goes as a whole block, filled up with 0xFF.
+			byte[] expected = Enumerable.Repeat((byte)0xFF, 0x12000).ToArray();
+			File.ReadAllBytes(Path.Combine(_temp, "update.bin")).CopyTo(expected, 0);
 			Encoding.ASCII.GetBytes("1\0Updated Controller 1\0AE-1000\0secret\0").CopyTo(expected, 0x10000 + Header.Length);
 			WaitFor(() => File.Exists(Path.Combine(_temp, "flash.bin")));
 			Assert.Equal(expected, File.ReadAllBytes(Path.Combine(_temp, "flash.bin")));
 			Assert.True(form._wizardControl.NextButton.Enabled);
+		}
+
+		/// <summary>Serves the test folder over http with python3 and the arguments given; returns its address.</summary>
+		string Serve(string script)
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			_processes.Add(Process.Start(new ProcessStartInfo("python3", script + " " + port + " --bind 127.0.0.1") { WorkingDirectory = _temp, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }));
+			Thread.Sleep(1000);
+			return "http://localhost:" + port;
 		}
 
 		#endregion
@@ -290,17 +308,23 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 			Assert.Contains("No new updates avaible.", CheckForUpdates(form));
 			Assert.Equal(1, Rows(Start()));
 
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
-			_processes.Add(Process.Start(new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1") { WorkingDirectory = _temp, UseShellExecute = false, RedirectStandardError = true }));
-			Thread.Sleep(1000);
-			Configure(form, "http://localhost:" + port);
+			Configure(form, Serve("-m http.server"));
 			Assert.Contains("No new updates avaible.", CheckForUpdates(form));
 			File.SetLastWriteTime(Path.Combine(_temp, "release.bin"), new DateTime(2026, 12, 3, 10, 0, 0));
 			Assert.Contains("New updates downloaded.", CheckForUpdates(form));
 			Assert.Equal(2, Rows(form));
+
+			// A transfer that ends short of the length the server gave is an error, not a wait.
+			File.WriteAllText(Path.Combine(_temp, "short.py"), "import http.server, sys\n" +
+				"class Short(http.server.SimpleHTTPRequestHandler):\n" +
+				"    def send_header(self, name, value):\n" +
+				"        super().send_header(name, str(int(value) + 1000) if name == 'Content-Length' and self.path.endswith('.bin') else value)\n" +
+				"http.server.test(Short, port=int(sys.argv[1]), bind='127.0.0.1')\n");
+			Configure(form, Serve("short.py"));
+			File.SetLastWriteTime(Path.Combine(_temp, "release.bin"), new DateTime(2026, 12, 4, 10, 0, 0));
+			Assert.StartsWith("Error: ", CheckForUpdates(form).Last());
+			Assert.Equal(2, Rows(form));
+			Assert.Equal(2, Directory.GetFiles(ProgramFolder, "Firmware *.bin").Length);
 
 			Configure(form, Path.Combine(_temp, "missing"));
 			Assert.StartsWith("Error: ", CheckForUpdates(form)[1]);
@@ -322,6 +346,18 @@ namespace Linear.AccessBase.FirmwareUpdate.Tests
 			Assert.Equal(new[] { "Invalid Product Line" }, Drop(form, MakeFirmware("other.bin", "OtherLine", new DateTime(2026, 12, 2, 10, 0, 0))));
 			Assert.Equal(new[] { "Import Error" }, Drop(form, Path.Combine(_temp, "good.bin")));
 			Assert.Equal(1, Rows(Start()));
+
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");    // day first, '.' between
+			try
+			{
+				Assert.Empty(Drop(form, MakeFirmware("late.bin", written: new DateTime(2026, 12, 3, 10, 0, 0))));
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
+			Assert.Equal(new DateTime(2026, 12, 3, 10, 0, 0), ((DataView)Grid(form).DataSource)[0]["Date"]);
 		}
 
 		[Fact]
