@@ -51,7 +51,6 @@ namespace Linear.AccessBase.FirmwareUpdate
 		private System.Windows.Forms.MenuItem menuItemFirmwareUpdateDelete;
 		private System.Windows.Forms.Label label6;
 		private System.Windows.Forms.Label label7;
-		private delegate void AddFirmwareUpdate(ThreadResultFirmwareUpdate result);
 
 		[DllImport("modem.dll")]
 		public static extern int GetModemCount();
@@ -749,11 +748,9 @@ namespace Linear.AccessBase.FirmwareUpdate
 				threadResultFirmwareUpdate = (ThreadResultFirmwareUpdate)threadResult;
 				if ( threadResultFirmwareUpdate.IsDownloaded )
 				{
-					// The insert changes the dataset bound to the grid. This runs on the form's own
-					// thread (see above), so Invoke adds the row before it returns.
-					AddFirmwareUpdate mi = new AddFirmwareUpdate( AddNewFirmwareUpdateToDatabaes );
-					Object[] args = {threadResultFirmwareUpdate};
-					this.Invoke( mi, args);
+					// The insert changes the dataset bound to the grid; this already runs on the
+					// form's own thread (see above).
+					AddNewFirmwareUpdateToDatabaes( threadResultFirmwareUpdate );
 				}
 				else
 				{
