@@ -23,17 +23,17 @@ namespace Linear.AccessBase.FirmwareUpdate
         };
         private enum ProgramStates
         {
-            WaitingForCommection = 0,
+            WaitingForConnection = 0,
             SendLogIn,
             GetLogInResult,
             SendStatusRequest,
-            GetStatus,                      // Request and verify controller stauts
+            GetStatus,                      // Request and verify controller status
             FindFirmwareUpdate,
             SendNodeLockOut,
             GetNodeLockOutResult,
             PrepareFirmwareUpdate,
             SendFirmwareUpdate,
-            GetFirmwareUpdateReplay,
+            GetFirmwareUpdateReply,
             SendNodeSoftReset,
             Error,
             Done
@@ -73,7 +73,7 @@ namespace Linear.AccessBase.FirmwareUpdate
         public void Initialize()
         {
             _serialPort = null;
-            _ProgramState = ProgramStates.WaitingForCommection;
+            _ProgramState = ProgramStates.WaitingForConnection;
             _bIsDone = false;
             _bIsConnected = false;
             _FirmwareBuffer = null;
@@ -125,19 +125,19 @@ namespace Linear.AccessBase.FirmwareUpdate
             return dataReceived.IsPacketValid;
         }
 
-        public void SetCommection(Object connection)
+        public void SetConnection(Object connection)
         {
-            if (((Type)connection.GetType()).Name.Equals("SerialPort"))
+            if (connection.GetType().Name.Equals("SerialPort"))
                 _serialPort = (SerialPorts.SerialPort)connection;
         }
 
-        ProgramStates _ProgramState = ProgramStates.WaitingForCommection;
+        ProgramStates _ProgramState = ProgramStates.WaitingForConnection;
         
         public ProcessResult Process()
         {
             switch (_ProgramState)
             {
-                case (ProgramStates.WaitingForCommection):
+                case (ProgramStates.WaitingForConnection):
                     if (IsConnected)
                     {
                         _ProgramState++;
@@ -156,7 +156,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                 case (ProgramStates.GetLogInResult):
 
                     ThreadResult resultError = null;
-                    NetPacket netPacketLogin = ReceivceData(ref resultError, 5000, NetData.NetCommands.CommandAck);
+                    NetPacket netPacketLogin = ReceiveData(ref resultError, 5000, NetData.NetCommands.CommandAck);
                     if (netPacketLogin == null)
                     {
                         _workerParent.FireResultEvent(new ThreadResultString("Login error.", ThreadResultString.Action.AddNewLine));
@@ -173,7 +173,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                     break;
                 case (ProgramStates.GetStatus):
                     resultError = null;
-                    NetPacketStatus status = (NetPacketStatus)ReceivceData(ref resultError, 4000, NetData.NetCommands.CommandStatus);
+                    NetPacketStatus status = (NetPacketStatus)ReceiveData(ref resultError, 4000, NetData.NetCommands.CommandStatus);
                     if (status == null)
                     {
                         _ProgramState = ProgramStates.Error;
@@ -208,8 +208,8 @@ namespace Linear.AccessBase.FirmwareUpdate
                     break;
                 case (ProgramStates.GetNodeLockOutResult):
                     resultError = null;
-                    NetPacket lockoutReplay = ReceivceData(ref resultError, 5000, NetData.NetCommands.CommandAck);
-                    if (lockoutReplay == null)
+                    NetPacket lockoutReply = ReceiveData(ref resultError, 5000, NetData.NetCommands.CommandAck);
+                    if (lockoutReply == null)
                     {
                         _ProgramState = ProgramStates.Error;
                         break;
@@ -266,11 +266,11 @@ namespace Linear.AccessBase.FirmwareUpdate
                         _ProgramState = ProgramStates.SendNodeSoftReset;
                     }
                     break;
-                case (ProgramStates.GetFirmwareUpdateReplay):
+                case (ProgramStates.GetFirmwareUpdateReply):
                     resultError = null;
-                    NetPacket programReplay = ReceivceData(ref resultError, 15000, NetData.NetCommands.CommandAck);
+                    NetPacket programReply = ReceiveData(ref resultError, 15000, NetData.NetCommands.CommandAck);
                     // If the first try doesn't work try again a few times
-                    if (programReplay == null)
+                    if (programReply == null)
                     {
                         _nRetries--;
                         if (_nRetries <= 0)
@@ -363,7 +363,7 @@ namespace Linear.AccessBase.FirmwareUpdate
         }
 
 
-        private NetPacket ReceivceData(ref ThreadResult result, int nLongestWait, NetData.NetCommands wantedResponse)
+        private NetPacket ReceiveData(ref ThreadResult result, int nLongestWait, NetData.NetCommands wantedResponse)
         {
             byte[] inBuffer = null;
 
@@ -371,7 +371,7 @@ namespace Linear.AccessBase.FirmwareUpdate
             {
                 do
                 {
-                    WaitForReplay(nLongestWait);
+                    WaitForReply(nLongestWait);
                     inBuffer = new byte[_serialPort.Ready()];
                     _serialPort.Recv(inBuffer, (uint)inBuffer.Length);
                     if (inBuffer.Length <= 0)
@@ -391,24 +391,24 @@ namespace Linear.AccessBase.FirmwareUpdate
                 else
                     return null;
             }
-            NetPacket replay = new NetPacket(inBuffer);
-            if (replay == null || !replay.IsPacketValid)
+            NetPacket reply = new NetPacket(inBuffer);
+            if (reply == null || !reply.IsPacketValid)
             {
-                result = new ThreadResultString("Error: " + replay.ErrorDescription, ThreadResultString.Action.AddNewLine);
+                result = new ThreadResultString("Error: " + reply.ErrorDescription, ThreadResultString.Action.AddNewLine);
                 return null;
             }
 
-            switch (replay.PacketType)
+            switch (reply.PacketType)
             {
                 case (NetData.NetCommands.CommandStatus):
-                    replay = new NetPacketStatus(inBuffer);
+                    reply = new NetPacketStatus(inBuffer);
                     break;
                 case (NetData.NetCommands.CommandAck):
                     break;
             }
-            return replay;
+            return reply;
         }
-        private void WaitForReplay(int nMaxWait)
+        private void WaitForReply(int nMaxWait)
         {
             int waitTill = Environment.TickCount + nMaxWait;
             int countsReadySince = -1;

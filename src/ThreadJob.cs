@@ -154,7 +154,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 
             
 				_workerParent.FireResultEvent(new ThreadResultString(lineComPort + " opened.", ThreadResultString.Action.AddToLatestLine));
-				_programmer.SetCommection(serialPort);
+				_programmer.SetConnection(serialPort);
 				_programmer.IsConnected = true;
 
 			}
@@ -180,7 +180,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		/// Returns after nMaxWait ms, when 4096 or more bytes are buffered, or when more than 5 ms
 		/// pass with no new bytes after the last one arrived.
 		/// </summary>
-		private void WaitForReplay(ref SerialPort serialPort, int nMaxWait)
+		private void WaitForReply(ref SerialPort serialPort, int nMaxWait)
 		{
 
 			int nEndTime = System.Environment.TickCount + nMaxWait;
