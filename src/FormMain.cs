@@ -543,9 +543,9 @@ namespace Linear.AccessBase.FirmwareUpdate
 			for (int iNumber = 1 ; iNumber <= 32 ; iNumber++)
 			{
 				
-				SerialPort SerialPort1 = new SerialPort( default(WithEvents), iNumber );
+				SerialPort serialPort = new SerialPort( default(WithEvents), iNumber );
                 // Check to see if com port is valid
-                if ( SerialPort1.Available( "COM" + iNumber ) )
+                if ( serialPort.Available( "COM" + iNumber ) )
 
 				{	// Does port exists?
 					_comboBoxConnectionType.Items.Add( new LineComPort( iNumber ) );
@@ -555,10 +555,10 @@ namespace Linear.AccessBase.FirmwareUpdate
 
 		private void _wizardControl_Load(object sender, System.EventArgs e)
 		{
-			_wizardControl.CancelButton.Click += new EventHandler( WizardCalcel_Click );
+			_wizardControl.CancelButton.Click += new EventHandler( WizardCancel_Click );
 		}
 
-		private void WizardCalcel_Click( object sender, EventArgs e )
+		private void WizardCancel_Click( object sender, EventArgs e )
 		{
 			// Confirmation is asked first. Only Yes stops the worker and exits the application.
 			if ( MessageBox.Show( this, "Firmware update is not complete, are you sure you want to cancel?", "End firmware update", MessageBoxButtons.YesNo, MessageBoxIcon.Question ) == DialogResult.Yes )
@@ -725,7 +725,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 						case ThreadResultString.Action.AddNewLine:
 							_listBoxConnectionStatus.Items.Add( threadResultString.Status );
 							break;
-						case ThreadResultString.Action.RelpaceLatestLine:
+						case ThreadResultString.Action.ReplaceLatestLine:
 							// This action and the next both need at least one line already in the
 							// list box.
 							_listBoxConnectionStatus.Items[_listBoxConnectionStatus.Items.Count - 1] = threadResultString.Status;
@@ -750,7 +750,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 				{
 					// The insert changes the dataset bound to the grid; this already runs on the
 					// form's own thread (see above).
-					AddNewFirmwareUpdateToDatabaes( threadResultFirmwareUpdate );
+					AddNewFirmwareUpdateToDatabase( threadResultFirmwareUpdate );
 				}
 				else
 				{
@@ -783,10 +783,6 @@ namespace Linear.AccessBase.FirmwareUpdate
 				{
 					LineModem lineModem = (LineModem)selectedLine;
 					lineModem.PhoneNumber = _textBoxPhoneNumber.Text;
-				}
-				else
-				{
-					LineComPort lineComPort = (LineComPort)selectedLine;
 				}
 
 				// clear previous information
@@ -833,7 +829,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 			return null;
 		}
 
-		public void AddNewFirmwareUpdateToDatabaes( ThreadResultFirmwareUpdate result )
+		public void AddNewFirmwareUpdateToDatabase( ThreadResultFirmwareUpdate result )
 		{
 			try
 			{
@@ -910,7 +906,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 
 				System.Data.DataView dv = new System.Data.DataView( this._dsFirmwareUpdates.Tables["FirmwareUpdates"] );
 				// The view is read-only for row adds and deletes. New rows come only from
-				// AddNewFirmwareUpdateToDatabaes and deletion only from the context menu.
+				// AddNewFirmwareUpdateToDatabase and deletion only from the context menu.
 				dv.AllowNew = false;
 				dv.AllowDelete = false;
 				dv.Sort = "Date DESC";
@@ -1009,7 +1005,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 						{
 							if ( !FileUpdateInfo.ValidateFile( strSourceFile ) )
 							{
-								MessageBox.Show( this, "The file " + strSourceFile.ToString() + " does not contain a valid firmware update.", "Invalid File");
+								MessageBox.Show( this, "The file " + strSourceFile + " does not contain a valid firmware update.", "Invalid File");
 								continue;
 							}
 							// copy file to firmware update directory
@@ -1054,7 +1050,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 							result.FileSize = (int)new FileInfo( strDestFile ).Length;
 
 							// add the file to the database
-							AddNewFirmwareUpdateToDatabaes( result );
+							AddNewFirmwareUpdateToDatabase( result );
 						}
 					}
 				} 

@@ -254,7 +254,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                             // Print status update
                             _workerParent.FireResultEvent(new ThreadResultString("Sending firmware update... (" + (_nFirmwareProgress+1) + " of up to " +
                                                          (_FirmwareBuffer.Length / _nBlockSize) + " blocks sent)",
-                                                         ThreadResultString.Action.RelpaceLatestLine));
+                                                         ThreadResultString.Action.ReplaceLatestLine));
                             // Send program
                             SendData(NetData.GetNodeProgram( _selectedLine.Net, _selectedLine.Node, _FirmwareBuffer, _nFirmwareProgress, _nBlockSize));
                             _ProgramState++;

@@ -170,7 +170,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 						_workerParent.FireResultEvent(new ThreadResultString("Firmware update failed.", ThreadResultString.Action.AddNewLine, ThreadResult.ResultStatus.Error));
 						break;
 					case Programmer.ProcessResult.Success:
-						_workerParent.FireResultEvent(new ThreadResultString("Firmware update complete.", ThreadResultString.Action.RelpaceLatestLine, ThreadResult.ResultStatus.Success));
+						_workerParent.FireResultEvent(new ThreadResultString("Firmware update complete.", ThreadResultString.Action.ReplaceLatestLine, ThreadResult.ResultStatus.Success));
 						break;
 				};
 			}

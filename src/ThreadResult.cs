@@ -29,7 +29,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		/// Tells the UI whether to start a new status line, append to the last one, or overwrite
 		/// it.
 		/// </summary>
-		public enum Action { AddNewLine = 0, AddToLatestLine, RelpaceLatestLine }
+		public enum Action { AddNewLine = 0, AddToLatestLine, ReplaceLatestLine }
 
 		public ThreadResultString(string strStatus, Action action, ResultStatus result)
 		{
