@@ -32,10 +32,10 @@ namespace Linear.AccessBase.FirmwareUpdate
 
 		public enum PacketIndex
 		{
-			Headder = 0,
-			HeadderInverted,
+			Header = 0,
+			HeaderInverted,
 			LengthHigh,
-			LenghtLow,
+			LengthLow,
 			NetNode,
 			Command,
 			FirstDataByte
@@ -136,12 +136,12 @@ namespace Linear.AccessBase.FirmwareUpdate
 			// every 127 bytes, so the output can exceed the input.
 			byte[] buffOutput = new byte[nBlockSize * 2];
 
-			int nOutputLenght = Compress(buffOutput, buff, (uint) buff.Length);
+			int nOutputLength = Compress(buffOutput, buff, (uint) buff.Length);
 			NetData.NetCommands command = NetData.NetCommands.CommandPutFlash;
 			bool bCompress = false;
 			// Compressed data is used only when it is strictly shorter. The 0x80 bit on the
 			// command tells the receiver the payload is run-length encoded.
-			if(nOutputLenght < nBlockSize)
+			if(nOutputLength < nBlockSize)
 			{
 				buffer = buffOutput;
 				command |= (NetData.NetCommands) 0x80;
@@ -152,19 +152,19 @@ namespace Linear.AccessBase.FirmwareUpdate
 
 			byte[] buffBuild;
 			if(bCompress == true)
-				buffBuild = new byte[nOutputLenght + 5];
+				buffBuild = new byte[nOutputLength + 5];
 			else
 				buffBuild = new byte[nBlockSize  + 5];
 
 			// Data header: class 10 (CLASS_FIRMWARE_UPDATE), a 16-bit block number, then the
 			// uncompressed block size, all big-endian.
-			buffBuild[0] = 10;
+			buffBuild[0] = (byte) DataClasses.CLASS_FIRMWARE_UPDATE;
 			buffBuild[1] = (byte) (nBlock >> 8);
 			buffBuild[2] = (byte) nBlock;
 			buffBuild[3] = (byte) (nBlockSize >> 8);
 			buffBuild[4] = (byte) nBlockSize; 
 			if(bCompress == true)
-				Array.Copy(buffer, 0, buffBuild, 5, nOutputLenght);
+				Array.Copy(buffer, 0, buffBuild, 5, nOutputLength);
 			else
 				Array.Copy(buffer, 0, buffBuild, 5, nBlockSize);
 
@@ -183,7 +183,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 			while( i < unInputLength )
 			{
 				x = i;
-				byte cCurrentChar = (byte) pucInput[ x++ ];
+				byte cCurrentChar = pucInput[ x++ ];
  
 				// count how many of the next characters are the same
 				while( ( x < unInputLength ) && ( (x - i) < 127) &&  ( pucInput[x] == cCurrentChar ) )
@@ -228,22 +228,22 @@ namespace Linear.AccessBase.FirmwareUpdate
 		/// length counts node, command, body and CRC, which is body+4. For an empty body the frame
 		/// is 8 bytes with length 4.
 		/// </summary>
-		private static byte[] FramePacket(NetData.NetCommands command, int nNet, int nNode, byte[] boddy)
+		private static byte[] FramePacket(NetData.NetCommands command, int nNet, int nNode, byte[] body)
 
 		{
-			int  nPacketSize = boddy.Length  + 4;
+			int  nPacketSize = body.Length  + 4;
 			byte[] packetBuilding = new byte[nPacketSize + 4];
 
 
-			packetBuilding[0] = PacketHeadder;
-			packetBuilding[1] = (byte) (~PacketHeadder);
-			packetBuilding[2] = (byte) (nPacketSize >> 8);
-			packetBuilding[3] = (byte) nPacketSize;  // lenghtLow
+			packetBuilding[(int) PacketIndex.Header] = PacketHeader;
+			packetBuilding[(int) PacketIndex.HeaderInverted] = (byte) (~PacketHeader);
+			packetBuilding[(int) PacketIndex.LengthHigh] = (byte) (nPacketSize >> 8);
+			packetBuilding[(int) PacketIndex.LengthLow] = (byte) nPacketSize;
 			// net and node are expected to fit in 4 bits each. Larger values overlap in the byte.
-			packetBuilding[4] = (byte) ((nNet << 4) | nNode);
-			packetBuilding[5] = (byte) command;
+			packetBuilding[(int) PacketIndex.NetNode] = (byte) ((nNet << 4) | nNode);
+			packetBuilding[(int) PacketIndex.Command] = (byte) command;
 
-			boddy.CopyTo(packetBuilding, 6);
+			body.CopyTo(packetBuilding, (int) PacketIndex.FirstDataByte);
 
 			AddCRC(packetBuilding);
 
@@ -293,7 +293,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		#region Protected Members
 
 	
-		public static byte	PacketHeadder = 0x5a;
+		public static byte	PacketHeader = 0x5a;
 		private static int PasswordLength = 8;
 		private static int CommandLength = 6;
 		// Node Control Command Flags

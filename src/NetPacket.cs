@@ -1,7 +1,7 @@
 namespace Linear.AccessBase.FirmwareUpdate
 {
 	/// <summary>
-	/// A packet of network communications that includes headder and CRC
+	/// A packet of network communications that includes header and CRC
 	/// </summary>
 	public class NetPacket : NetData
 	{
@@ -30,7 +30,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 				return false;
 			}
 
-			if (_buffPacket.Length < 5 || _buffPacket[PacketIndex.Headder.GetHashCode()] != NetData.PacketHeadder || _buffPacket[PacketIndex.HeadderInverted.GetHashCode()] != (byte) ~NetData.PacketHeadder)
+			if (_buffPacket.Length < 5 || _buffPacket[(int) PacketIndex.Header] != NetData.PacketHeader || _buffPacket[(int) PacketIndex.HeaderInverted] != (byte) ~NetData.PacketHeader)
 			{
 				_strError = "Packet format error";
 				return false;

@@ -21,10 +21,10 @@ namespace Linear.AccessBase.FirmwareUpdate
 			ChBCITFlags,
 			ChCCITFlags,
 			ChDCITFlags,
-			SuperViselags0,
-			SuperViselags1,
-			SuperViselags2,
-			SuperViselags3,
+			SuperviseFlags0,
+			SuperviseFlags1,
+			SuperviseFlags2,
+			SuperviseFlags3,
 			System,
 			PacketCount0,
 			PacketCount1,
@@ -70,14 +70,14 @@ namespace Linear.AccessBase.FirmwareUpdate
 		{
 			get
 			{
-				string strTest;
+				string strVersion;
 				
-				strTest = "";
-				strTest = strTest + (char) ((_buffPacket[(int) StatusPacketIndex.ProductIDAndVersion] & 0x0f) + '0'); 
-				strTest = strTest + '.';
-				strTest = strTest + (char) (((_buffPacket[(int) StatusPacketIndex.Version] & 0xf0) >> 4) + '0');
-				strTest = strTest + (char) ((_buffPacket[(int) StatusPacketIndex.Version] & 0x0f) + '0');
-				return strTest;
+				strVersion = "";
+				strVersion = strVersion + (char) ((_buffPacket[(int) StatusPacketIndex.ProductIDAndVersion] & 0x0f) + '0'); 
+				strVersion = strVersion + '.';
+				strVersion = strVersion + (char) (((_buffPacket[(int) StatusPacketIndex.Version] & 0xf0) >> 4) + '0');
+				strVersion = strVersion + (char) ((_buffPacket[(int) StatusPacketIndex.Version] & 0x0f) + '0');
+				return strVersion;
 			}
 		}
 
