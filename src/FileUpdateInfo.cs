@@ -18,7 +18,7 @@ namespace Linear.AccessBase.FirmwareUpdate
             _strConfiguration = "";
             // The stream is not closed if a read throws, since there is no try/finally.
             FileStream fileStream = new FileStream(strFile,FileMode.Open, FileAccess.Read);
-            fileStream.Seek(0x10000,0);
+            fileStream.Seek(0x10000, SeekOrigin.Begin);
             int nChar;
             // A loop stops at the NUL byte and also at end of file (-1), so a short file yields
             // empty strings rather than an error.
@@ -45,9 +45,9 @@ namespace Linear.AccessBase.FirmwareUpdate
             {
                 FileStream fileStream = new FileStream(strFile, FileMode.Open, FileAccess.Read);
 
-                fileStream.Seek(0x10000, 0);
-                string strValue="";
-                string strTest="";
+                fileStream.Seek(0x10000, SeekOrigin.Begin);
+                string strTarget="";
+                string strVersion="";
                 int nChar;
 
                 int i=0;
@@ -59,7 +59,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                         fileStream.Close();
                         return false;
                     }
-                    strValue += (char)nChar;
+                    strTarget += (char)nChar;
                 }
                 i=0;
                 while ((nChar = fileStream.ReadByte()) != 0)
@@ -69,7 +69,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                         fileStream.Close();
                         return false;
                     }
-                    strTest += (char)nChar;
+                    strVersion += (char)nChar;
                 }
                 fileStream.Close();
             }

@@ -48,7 +48,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		}
 
 		#endregion // Public Events
-		#region Constructors/Desturtors
+		#region Constructors/Destructors
 
 		public WorkerThread()
 		{
@@ -58,7 +58,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 
 
 
-		#endregion // Constructors/Desturtors
+		#endregion // Constructors/Destructors
 
 		#region Public Methods
 
@@ -69,7 +69,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 		/// </summary>
 		public bool StartThread()
 		{
-			if(_currentJob.JobType != (int) WorkerThread.THREAD_JOBS.JOB_THREAD_IDLE)
+			if(_currentJob.JobType != WorkerThread.THREAD_JOBS.JOB_THREAD_IDLE)
 				return false;
 			
 			// create the continuouse loop thread
@@ -106,7 +106,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 
 		public bool SetThreadJob(ThreadJob newJob)
 		{
-			if(_currentJob.JobType != (int) WorkerThread.THREAD_JOBS.JOB_THREAD_IDLE)
+			if(_currentJob.JobType != WorkerThread.THREAD_JOBS.JOB_THREAD_IDLE)
 			{
 				MessageBox.Show("The worker thread is currently busy and not able to accept new jobs.  Allow the current job to complete and then try again.", "Worker Thread is Busy", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
@@ -160,7 +160,7 @@ namespace Linear.AccessBase.FirmwareUpdate
 							// SetThreadJob.
 							Thread.Sleep(100);
 							// if a new job comes in, kick out, start work.
-							if((int) _currentJob.JobType != (int) WorkerThread.THREAD_JOBS.JOB_THREAD_IDLE)
+							if(_currentJob.JobType != WorkerThread.THREAD_JOBS.JOB_THREAD_IDLE)
 								bNoNewJob = true;
 						}
 						break;
