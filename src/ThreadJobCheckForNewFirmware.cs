@@ -54,7 +54,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                                     break;
                                 case ("Release"):
                                     xml.MoveToFirstAttribute();
-                                    if (xml.Value.ToString() != FormMain.ProductLine)   // Only match product line specified
+                                    if (xml.Value != FormMain.ProductLine)   // Only match product line specified
                                     {
                                         xml.Read();
                                         break;
@@ -94,7 +94,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                                     {
                                         result.Date = GetFileAccessTime(uRemoteFile);
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
                                         continue;
                                     }
@@ -120,7 +120,7 @@ namespace Linear.AccessBase.FirmwareUpdate
                                         else if (uRemoteFile.Scheme == Uri.UriSchemeHttp)
                                             brFile = new BinaryReader(webClient.OpenRead(uRemoteFile.AbsoluteUri));
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
                                         continue;
                                     }
@@ -240,8 +240,8 @@ namespace Linear.AccessBase.FirmwareUpdate
                 WebClient webClient = new WebClient();
                 Stream stream = webClient.OpenRead(uriFileToGet.AbsoluteUri);
                 stream.Close();
-                string time = webClient.ResponseHeaders.Get("Content-Length").ToString();
-                return (int.Parse(time));
+                string strLength = webClient.ResponseHeaders.Get("Content-Length").ToString();
+                return (int.Parse(strLength));
             }
             else
                 return 0;
